@@ -3,10 +3,7 @@ namespace Nexo_Import_Towarow_XLS
     using ApiNexoDodatki;
     using InsERT.Mox.Core;
     using InsERT.Mox.ObiektyBiznesowe;
-    using InsERT.Mox.Tablice;
-    using InsERT.Moria.API;
     using InsERT.Moria.Klienci;
-    using InsERT.Moria.Magazyny;
     using InsERT.Moria.ModelDanych;
     using InsERT.Moria.Sfera;
     using Nexo_Import_Towarow_XLS.AiT;
@@ -376,8 +373,8 @@ namespace Nexo_Import_Towarow_XLS
                 workerGenerator.ReportProgress(0, "Grupowanie listy pozycji...");
 
                 // Rows are grouped by material and ordered unit together, so one material ordered
-                // in two units gives two rows. Aggregate adds the quantities. A group with one row
-                // returns that row itself.
+                // in two units gives two rows. Aggregate adds the quantities and keeps the stock. A
+                // group with one row returns that row itself.
                 asortymentObliczony = (from x in asortymentWszystkieDok
                                            group x by new { x.Id, x.IloscZamowionaJm } into g
                                            select g.Aggregate((r1, r2) => new DgvRowAsortyment()
@@ -386,6 +383,7 @@ namespace Nexo_Import_Towarow_XLS
                                                Nazwa = r1.Nazwa,
                                                Symbol = r1.Symbol,
                                                IloscZamowiona = r1.IloscZamowiona + r2.IloscZamowiona,
+                                               IloscNaStanie = r1.IloscNaStanie,
                                                IloscZamowionaJm = r1.IloscZamowionaJm
                                            })).ToList();
 
@@ -600,10 +598,11 @@ namespace Nexo_Import_Towarow_XLS
 
         private void zatrzymajButton_Click(object sender, RoutedEventArgs e)
         {
-            if (workerDokLoader.IsBusy)
+            if (workerDokLoader.IsBusy || workerGenerator.IsBusy)
             {
                 labelOpisPrac.Content = "Zatrzymywanie...";
                 workerDokLoader.CancelAsync();
+                workerGenerator.CancelAsync();
             }
         }
 

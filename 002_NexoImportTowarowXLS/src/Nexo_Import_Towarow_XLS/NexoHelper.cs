@@ -4,15 +4,11 @@ using InsERT.Mox.Core;
 using InsERT.Moria.Asortymenty;
 using InsERT.Moria.ModelDanych;
 using InsERT.Moria.Sfera;
-using InsERT.Moria.Sprzedaz;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Nexo_Import_Towarow_XLS.API;
 using Nexo_Import_Towarow_XLS.AiT;
-using Nexo_Import_Towarow_XLS.Config;
-using Nexo_Import_Towarow_XLS.Utils;
 using InsERT.Moria.Klienci;
 using InsERT.Moria.ModelOrganizacyjny;
 
@@ -80,9 +76,7 @@ namespace Nexo_Import_Towarow_XLS
 
             if (dokZPM != null)
             {
-                // Starts at 1, so the first position of the order is never read; only positions
-                // from index 1 onward are listed or expanded.
-                for (int i=1; i<((Dokument)dokZPM).Pozycje.Count; i++)
+                for (int i=0; i<((Dokument)dokZPM).Pozycje.Count; i++)
                 {
                     PozycjaDokumentu item = ((Dokument)dokZPM).Pozycje.ElementAt(i);
                     try

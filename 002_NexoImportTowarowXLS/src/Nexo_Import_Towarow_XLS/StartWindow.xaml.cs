@@ -1,3 +1,4 @@
+using ApiNexoDodatki;
 using System;
 using System.Linq;
 using System.Data;
