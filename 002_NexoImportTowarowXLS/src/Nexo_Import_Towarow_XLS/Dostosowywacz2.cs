@@ -40,8 +40,8 @@ namespace Nexo_Import_Towarow_XLS
         /// </summary>
         public static string BledyPobierania = "";
         /// <summary>
-        /// Set when Dostosuj aborts as a whole; it is never cleared, so callers must reset it
-        /// between runs.
+        /// Set when Dostosuj aborts as a whole; Dostosuj clears it, and BledyPobierania, when it
+        /// starts.
         /// </summary>
         public static string BladDostosowywania = "";
         public static string PorzadanaWersja = "";
@@ -59,6 +59,8 @@ namespace Nexo_Import_Towarow_XLS
             bool connAutentykacja = false
             )
         {
+            BladDostosowywania = "";
+            BledyPobierania = "";
             try
             {
                 // Must be loaded before any extraction, since ExtractZip reads it when an entry
