@@ -10,32 +10,20 @@ using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 namespace Atrapy
 {
-    public class SerwerSql : IDisposable
+    public class SerwerSql : SerwerTcp
     {
         private static readonly byte[] Sortowanie = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static readonly Regex Zapytanie = new Regex(@"^\s*SELECT\s+(?<kolumny>.+?)\s+FROM\s+" + Nazwa("baza") + @"\." + Nazwa("schemat") + @"\." + Nazwa("tabela") +
             @"(?:\s+WHERE\s+(?<warunki>.+?))?(?:\s+ORDER\s+BY\s+" + Nazwa("porzadek") + @")?\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex Warunek = new Regex(@"^\s*" + Nazwa("kolumna") + @"\s*=\s*@(?<parametr>\w+)\s*$");
 
-        private readonly TcpListener nasluch = new TcpListener(IPAddress.Loopback, 0);
         private readonly Dictionary<string, DataTable> tabele = new Dictionary<string, DataTable>(StringComparer.OrdinalIgnoreCase);
-
-        public int Port { get; }
-
-        public SerwerSql()
-        {
-            nasluch.Start();
-            Port = ((IPEndPoint)nasluch.LocalEndpoint).Port;
-            new Thread(Nasluchuj) { IsBackground = true }.Start();
-        }
 
         /// <summary>
         /// The table [baza].[schemat].[tabela], made empty on first use; the caller adds its columns
@@ -52,11 +40,6 @@ namespace Atrapy
             }
         }
 
-        public void Dispose()
-        {
-            nasluch.Stop();
-        }
-
         private static string Nazwa(string grupa)
         {
             return "(?<" + grupa + @">\[(?:[^\]]|\]\])*\]|[\w$#]+)";
@@ -67,21 +50,7 @@ namespace Atrapy
             return nazwa.StartsWith("[") ? nazwa.Substring(1, nazwa.Length - 2).Replace("]]", "]") : nazwa;
         }
 
-        private void Nasluchuj()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient klient = nasluch.AcceptTcpClient();
-                    new Thread(() => Obsluz(klient)) { IsBackground = true }.Start();
-                }
-            }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
-        }
-
-        private void Obsluz(TcpClient klient)
+        protected override void Obsluz(TcpClient klient)
         {
             int rozmiarPakietu = 4096;
             using (klient)

@@ -10,17 +10,14 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 
 namespace Atrapy
 {
-    public class SerwerWsDod : IDisposable
+    public class SerwerWsDod : SerwerTcp
     {
-        private readonly TcpListener nasluch = new TcpListener(IPAddress.Loopback, 0);
         private readonly Dictionary<string, string[]> wersje;
 
-        public int Port { get; }
         /// <summary>
         /// Suggestions and bug reports (z=1), each with its fields by name.
         /// </summary>
@@ -34,31 +31,9 @@ namespace Atrapy
         public SerwerWsDod(Dictionary<string, string[]> wersje)
         {
             this.wersje = wersje;
-            nasluch.Start();
-            Port = ((IPEndPoint)nasluch.LocalEndpoint).Port;
-            new Thread(Nasluchuj) { IsBackground = true }.Start();
         }
 
-        public void Dispose()
-        {
-            nasluch.Stop();
-        }
-
-        private void Nasluchuj()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient klient = nasluch.AcceptTcpClient();
-                    new Thread(() => Obsluz(klient)) { IsBackground = true }.Start();
-                }
-            }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
-        }
-
-        private void Obsluz(TcpClient klient)
+        protected override void Obsluz(TcpClient klient)
         {
             using (klient)
             using (NetworkStream strumien = klient.GetStream())
