@@ -66,6 +66,7 @@ namespace Atrapy
                         var w = new BinaryWriter(odpowiedz);
                         try
                         {
+                            // Pre-login: version 16.0.4000, encryption not supported, no instance, no MARS.
                             if (typ == 0x12)
                                 w.Write(new byte[] { 0x00, 0, 21, 0, 6, 0x01, 0, 27, 0, 1, 0x02, 0, 28, 0, 1, 0x04, 0, 29, 0, 1, 0xFF, 16, 0, 0x0F, 0xA0, 0, 0, 0x02, 0, 0 });
                             else if (typ == 0x10)
@@ -74,11 +75,12 @@ namespace Atrapy
                                 Wykonaj(Encoding.Unicode.GetString(dane, BitConverter.ToInt32(dane, 0), dane.Length - BitConverter.ToInt32(dane, 0)), new Dictionary<string, string>(), w);
                             else if (typ == 0x03)
                                 WykonajRpc(dane, w);
-                            else
+                            else // attention: acknowledged
                                 Zakoncz(w, 0x20, 0, 0);
                         }
                         catch (BladSql blad)
                         {
+                            // ERROR token (number, state, class 16, text, server "atrapa") and DONE_ERROR.
                             odpowiedz.SetLength(0);
                             w.Write((byte)0xAA);
                             w.Write((ushort)(4 + 1 + 1 + 2 + blad.Message.Length * 2 + 1 + 12 + 1 + 4));
@@ -160,6 +162,7 @@ namespace Atrapy
             int rozmiarPakietu = BitConverter.ToInt32(dane, 8);
             string baza = Encoding.Unicode.GetString(dane, BitConverter.ToUInt16(dane, 68), BitConverter.ToUInt16(dane, 70) * 2);
             ZmianaSrodowiska(w, 1, baza == "" ? "master" : baza, "master");
+            // Collation change: SQL_Latin1_General_CP1_CI_AS.
             w.Write((byte)0xE3);
             w.Write((ushort)8);
             w.Write((byte)7);
@@ -167,6 +170,7 @@ namespace Atrapy
             w.Write(Sortowanie);
             w.Write((byte)0);
             ZmianaSrodowiska(w, 4, rozmiarPakietu.ToString(CultureInfo.InvariantCulture), "4096");
+            // LOGINACK: T-SQL, TDS 7.4, program name and version 16.0.4000.
             const string program = "Atrapa SQL Server";
             w.Write((byte)0xAD);
             w.Write((ushort)(1 + 4 + 1 + program.Length * 2 + 4));
@@ -244,6 +248,7 @@ namespace Atrapy
                 wiersze = wiersze.OrderBy(r => r[kolumna] is DBNull ? null : r[kolumna]);
             }
 
+            // COLMETADATA: int as INTN(4); varbinary(max) and nvarchar(max) as PLP.
             w.Write((byte)0x81);
             w.Write((ushort)kolumny.Count);
             foreach (DataColumn kolumna in kolumny)
@@ -264,14 +269,19 @@ namespace Atrapy
                 Tekst(w, kolumna.ColumnName);
             }
             int liczba = 0;
-            foreach (DataRow wiersz in wiersze.ToList())
+            foreach (DataRow wiersz in wiersze)
             {
                 w.Write((byte)0xD1);
                 foreach (DataColumn kolumna in kolumny)
                 {
                     object wartosc = wiersz[kolumna];
-                    if (kolumna.DataType == typeof(int))
-                        w.Write(wartosc is DBNull ? new byte[] { 0 } : new byte[] { 4 }.Concat(BitConverter.GetBytes((int)wartosc)).ToArray());
+                    if (kolumna.DataType == typeof(int) && wartosc is DBNull)
+                        w.Write((byte)0);
+                    else if (kolumna.DataType == typeof(int))
+                    {
+                        w.Write((byte)4);
+                        w.Write((int)wartosc);
+                    }
                     else if (wartosc is DBNull)
                         w.Write(ulong.MaxValue);
                     else
