@@ -38,6 +38,10 @@ namespace Nexo.Tests
             Podmiot("Nexo_Firma", "Sfera", "Duzy");
             Podmiot("Nexo_Zly", "Zly", "Sfera");
             Podmiot("Nexo_Pusty");
+            Podmiot("Nexo_ZlyWlasny", "Sfera");
+            serwer.Tabela("Nexo_ZlyWlasny", "InsLauncher", "Packages").Rows.Add(Zip("../dostosowanie_poza.txt", "poza"), 2);
+            Podmiot("Nexo_BezBinariow", "Sfera");
+            serwer.Tabela("Nexo_BezBinariow", "InsLauncher", "Packages").Columns.Remove("VersionRevision");
             Dostosowywacz2.OnPostepPrac = (idx, suma, opis) => postep.Add(idx + "/" + suma);
         }
 
@@ -124,6 +128,13 @@ namespace Nexo.Tests
             Assert.False(File.Exists(Path.Combine(folder, "../dostosowanie_poza.txt")));
             Assert.Equal("sfera", File.ReadAllText(Plik("dostosowanie_sfera/sfera.dll")));
             Assert.True(File.Exists(Plik("dostosowanie_Nexo_Zly.txt")));
+
+            // The company's own packages: one that leads out of the folder, and a query that fails.
+            Dostosuj("Nexo_ZlyWlasny");
+            Assert.Contains("Nie udało się rozpakować pakietu binariów Nexo_ZlyWlasny_", Dostosowywacz2.BledyPobierania);
+            Assert.True(File.Exists(Plik("dostosowanie_Nexo_ZlyWlasny.txt")));
+            Dostosuj("Nexo_BezBinariow");
+            Assert.StartsWith("\nNexo_BezBinariow: Błąd pobierania pakietu", Dostosowywacz2.BledyPobierania);
 
             Dostosuj("Nexo_Firma");
             Assert.Equal("", Dostosowywacz2.BladDostosowywania);

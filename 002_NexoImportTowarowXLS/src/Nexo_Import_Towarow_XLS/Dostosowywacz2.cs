@@ -356,14 +356,14 @@ namespace Nexo_Import_Towarow_XLS
                         }
                     }
                 }
+                // The collected extraction errors are thrown once every row has been processed.
+                if (!string.IsNullOrWhiteSpace(blad))
+                    throw new Exception(blad);
             }
             catch (Exception ex)
             {
                 if (sqlConn.State == ConnectionState.Open) sqlConn.Close();
-                // A query or connection error is rethrown only when an extraction error was
-                // recorded earlier; otherwise it is swallowed.
-                if (!string.IsNullOrWhiteSpace(blad))
-                    throw new Exception("Błąd pobierania pakietu\n\n" + ex.Message);                
+                throw new Exception("Błąd pobierania pakietu\n\n" + ex.Message);                
             }
             finally
             {

@@ -251,9 +251,11 @@ namespace Nexo_Import_Towarow_XLS
             // The list is replaced, not cleared, and the grid is rebound in RunWorkerCompleted.
             dokumentyZM = new List<DgvRowDokument>();
 
+            // The end date counts as a whole day: the picker gives its midnight.
+            DateTime dataDoWlacznie = UstawieniaUI.Filtr_DataDo.Date.AddDays(1);
             var query = NexoHelper.zpmManager.Dane.Wszystkie()
                         .Where(x => x.DataWprowadzenia >= UstawieniaUI.Filtr_DataOd &&
-                                x.DataWprowadzenia <= UstawieniaUI.Filtr_DataDo);
+                                x.DataWprowadzenia < dataDoWlacznie);
 
             // A null or zero Magazyn Id means all warehouses.
             if (UstawieniaUI.Filtr_Magazyn?.Id > 0)
@@ -587,12 +589,13 @@ namespace Nexo_Import_Towarow_XLS
         private void webBrowser_NewWindow(object sender, CancelEventArgs e)
         {
             // The new window is cancelled and the target, read from StatusText, opens in the
-            // default browser instead.
+            // default browser instead when it is an http or https address.
             System.Windows.Forms.WebBrowser wb = sender as System.Windows.Forms.WebBrowser;
             if (wb != null)
             {
                 e.Cancel = true;
-                Process.Start(wb.StatusText);
+                if (Uri.TryCreate(wb.StatusText, UriKind.Absolute, out Uri adres) && (adres.Scheme == Uri.UriSchemeHttp || adres.Scheme == Uri.UriSchemeHttps))
+                    Process.Start(adres.AbsoluteUri);
             }
         }
 

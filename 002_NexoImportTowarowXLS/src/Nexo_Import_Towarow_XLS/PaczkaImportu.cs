@@ -29,9 +29,9 @@ namespace Nexo_Import_Towarow_XLS
         public decimal PobierzIloscPrzeliczona()
         {
             decimal ilosc = IloscZamowiona_PrzeliczonaDoPodstJm;
-            // A zero conversion with a positive order falls back to the unconverted quantity, e.g.
-            // 0 and 5 gives 5; a zero order stays 0.
-            if (ilosc == 0 && IloscZamowiona > 0)
+            // A zero conversion with a positive order, or no base unit symbol, falls back to the
+            // unconverted quantity, e.g. 0 and 5 gives 5; a zero order stays 0.
+            if ((ilosc == 0 && IloscZamowiona > 0) || string.IsNullOrWhiteSpace(IloscZamowiona_PodstJmSymbol))
                 ilosc = IloscZamowiona;
 
             return ilosc;
@@ -40,9 +40,9 @@ namespace Nexo_Import_Towarow_XLS
         public string PobierzJmPodst()
         {
             string jm = IloscZamowiona_PodstJmSymbol;
-            // Paired with PobierzIloscPrzeliczona: when no base unit symbol exists, the order unit
-            // is returned so the quantity and unit stay consistent.
-            if (string.IsNullOrWhiteSpace(jm))
+            // Paired with PobierzIloscPrzeliczona: when no base unit symbol exists, or the quantity
+            // was not converted, the order unit is returned so the quantity and unit stay consistent.
+            if (string.IsNullOrWhiteSpace(jm) || (IloscZamowiona_PrzeliczonaDoPodstJm == 0 && IloscZamowiona > 0))
                 jm = IloscZamowionaJm;
 
             return jm;

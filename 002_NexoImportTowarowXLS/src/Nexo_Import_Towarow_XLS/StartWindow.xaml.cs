@@ -420,7 +420,6 @@ namespace Nexo_Import_Towarow_XLS
 
                 // Any exception is swallowed, so a failed save goes unnoticed.
                 Properties.Settings.Default.Save();
-                Properties.Settings.Default.Upgrade();
 
             }
             catch(Exception exc)
@@ -479,7 +478,6 @@ namespace Nexo_Import_Towarow_XLS
             Properties.Settings.Default.autentykacje = String.Join(";", autentykacje.ToArray());
             
             Properties.Settings.Default.Save();
-            Properties.Settings.Default.Upgrade();
             ladujNipy();
         }
 
@@ -511,7 +509,6 @@ namespace Nexo_Import_Towarow_XLS
                     Properties.Settings.Default.autentykacje = String.Join(";", autentykacje.ToArray());
                     
                     Properties.Settings.Default.Save();
-                    Properties.Settings.Default.Upgrade();
                     ladujNipy();
                 }
 
@@ -569,18 +566,10 @@ namespace Nexo_Import_Towarow_XLS
                         MessageBox.Show("Do uruchomienia tej funkcji potrzebne są uprawnienia administratora systemu Windows.\n\nProgram uruchomi się teraz ponownie z żądaniem uprawnień administratora");
                         try
                         {
-                            // Marked as adjusted before the elevated restart. Window_Loaded then
-                            // connects on its own (see the dostosowano check) and, when started
-                            // with dostosuj, runs the adjustment.
-                            Properties.Settings.Default.dostosowano = true;
-                            try
-                            {
-                                Properties.Settings.Default.dostosowano_DoWersji = WersjaPodmiotu(podmiotyComboBox.Text);
-                                labelWersjaDostosowana.Content = Properties.Settings.Default.dostosowano_DoWersji;
-                            }
-                            catch (Exception) { }
+                            // Not marked as adjusted here: the restarted process, started with
+                            // dostosuj, connects in Window_Loaded, runs the adjustment and marks it
+                            // when it completes.
                             Properties.Settings.Default.Save();
-                            Properties.Settings.Default.Upgrade();
                         }
                         catch
                         {
@@ -604,7 +593,6 @@ namespace Nexo_Import_Towarow_XLS
                         }
                         catch (Exception) { }
                         Properties.Settings.Default.Save();
-                        Properties.Settings.Default.Upgrade();
                     }
                     catch
                     {
@@ -619,8 +607,8 @@ namespace Nexo_Import_Towarow_XLS
         {
             try
             {
-                // Runs on a worker thread. Exceptions are swallowed, so the outcome reaches
-                // RunWorkerCompleted only through BladDostosowywania and BledyPobierania.
+                // Runs on a worker thread. An exception is kept in BladDostosowywania, so the
+                // outcome reaches RunWorkerCompleted only through it and BledyPobierania.
                 Dostosowywacz2.Dostosuj(Process.GetCurrentProcess().ProcessName, DanePolaczeniaZeStartu.Baza, DanePolaczeniaZeStartu.Serwer, DanePolaczeniaZeStartu.BazaUser, DanePolaczeniaZeStartu.BazaPassword, DanePolaczeniaZeStartu.Autentykacja);
                 if(Dostosowywacz2.BladDostosowywania != "")
                 {
@@ -629,7 +617,8 @@ namespace Nexo_Import_Towarow_XLS
             }
             catch(Exception exc)
             {
-
+                if (Dostosowywacz2.BladDostosowywania == "")
+                    Dostosowywacz2.BladDostosowywania = exc.Message;
             }
         }
 
@@ -647,7 +636,6 @@ namespace Nexo_Import_Towarow_XLS
                 }
                 catch (Exception) { }
                 Properties.Settings.Default.Save();
-                Properties.Settings.Default.Upgrade();
             }
             catch
             {
@@ -965,8 +953,10 @@ namespace Nexo_Import_Towarow_XLS
             {
                 // Always cancel pop-ups even if you handle the URL elsewhere
                 e.Cancel = true;
-                // StatusText holds the link under the cursor, which opens in the default browser.
-                Process.Start(wb.StatusText);
+                // StatusText holds the link under the cursor; only an http or https address opens,
+                // in the default browser.
+                if (Uri.TryCreate(wb.StatusText, UriKind.Absolute, out Uri adres) && (adres.Scheme == Uri.UriSchemeHttp || adres.Scheme == Uri.UriSchemeHttps))
+                    Process.Start(adres.AbsoluteUri);
             }
         }
 

@@ -75,10 +75,8 @@ namespace Nexo_Import_Towarow_XLS
 
                 sqlConn.ConnectionString = serverConnBuilder.ConnectionString;
 
-                // Deletion runs before copying, so a failed copy leaves the folder without its SDK
-                // files.
-                UsunSDK();
-
+                // ZaladujSKD deletes the old files only after the company's SDK folder and version
+                // pass their checks, so a failed check leaves the folder as it was.
                 ZaladujSKD();
             }
             catch(Exception ex)
@@ -178,6 +176,10 @@ namespace Nexo_Import_Towarow_XLS
                     {
                         throw new Exception("Na dysku komputera znajdują się pliki tego podmiotu w wersji: \"" + WersjaSDKtamtejsza + "\". Aby móc dostosować program należy uruchomić najpierw ten podmiot, aby pobrały się aktualne pliki na dysk tego komputera. Dopiero wtedy dostosowywanie będzie możliwe.");
                     }
+
+                    // Deletion runs before copying, so a failed copy leaves the folder without its
+                    // SDK files.
+                    UsunSDK();
 
                     // Killed again, because another copy may have started while the version was
                     // being checked.
