@@ -122,7 +122,7 @@ namespace ApiNexoDodatki
                 if (dane.Count() > 0 && dane.ElementAt(0).wersja.Value != null && dane.ElementAt(0).wersja.Value != "")
                 {
                     info[0] = dane.ElementAt(0).wersja.Value;
-                    if (dane.ElementAt(0).wiadomosc.Value != null && dane.ElementAt(0).wiadomosc.Value != "")
+                    if (dane.ElementAt(0).wiadomosc?.Value != null && dane.ElementAt(0).wiadomosc.Value != "")
                     {
                         info[1] = dane.ElementAt(0).wiadomosc.Value;
                         info[1] = info[1].Replace("|n", Environment.NewLine);
@@ -137,14 +137,14 @@ namespace ApiNexoDodatki
         {
             string dane = "";
             dane += "z=1";
-            dane += "&msg=" + tresc;
-            dane += "&v=" + wersja;
-            dane += "&r=" + rodzaj;
-            dane += "&p=" + symbolProgramu;
-            dane += "&n=" + FormatujNip(nip);
-            dane += "&em=" + email;
-            dane += "&tel=" + telefon;
-            dane += "&kat=" + kategoria;
+            dane += "&msg=" + Uri.EscapeDataString(tresc);
+            dane += "&v=" + Uri.EscapeDataString(wersja);
+            dane += "&r=" + Uri.EscapeDataString(rodzaj);
+            dane += "&p=" + Uri.EscapeDataString(symbolProgramu);
+            dane += "&n=" + Uri.EscapeDataString(FormatujNip(nip));
+            dane += "&em=" + Uri.EscapeDataString(email);
+            dane += "&tel=" + Uri.EscapeDataString(telefon);
+            dane += "&kat=" + Uri.EscapeDataString(kategoria);
 
             //Wyslanie zapytania do web serviceu do skryptu WSDodatki
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsDod.php?" + dane);
@@ -164,12 +164,12 @@ namespace ApiNexoDodatki
         {
             string dane = "";
             dane += "l=1";
-            dane += "&p=" + symbolProgramu;
-            dane += "&n=" + nip;
-            dane += "&v=" + wersja;
-            dane += "&ii=" + ip;
-            dane += "&nk=" + nazwaKomputera;
-            dane += "&np=" + NazwaPodmiotu;
+            dane += "&p=" + Uri.EscapeDataString(symbolProgramu);
+            dane += "&n=" + Uri.EscapeDataString(nip);
+            dane += "&v=" + Uri.EscapeDataString(wersja);
+            dane += "&ii=" + Uri.EscapeDataString(ip);
+            dane += "&nk=" + Uri.EscapeDataString(nazwaKomputera);
+            dane += "&np=" + Uri.EscapeDataString(NazwaPodmiotu);
 
             //Wyslanie zapytania do web serviceu do skryptu WSDodatki
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsDod.php?" + dane);

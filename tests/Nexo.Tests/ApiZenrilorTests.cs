@@ -55,10 +55,11 @@ namespace Nexo.Tests
         public void WyslijSugestie_JakOknoZgloszeniaBledu()
         {
             DaneProgramu dane = UstawieniaGlobalne.Pobierz_DaneDodatku();
-            Assert.True(ApiZenrilor.WyslijSugestie("Eksport się nie zapisuje", dane.Wersja, dane.Symbol, "Działanie", "PL 123-456-78-90", "jan@firma.pl", "600100200", "Błąd"));
+            Assert.True(ApiZenrilor.WyslijSugestie("Eksport & zapis pliku #2 się nie udaje", dane.Wersja, dane.Symbol, "Działanie", "PL 123-456-78-90", "jan+zm@firma.pl", "600100200", "Błąd"));
 
             var zgloszenie = Assert.Single(serwer.Zgloszenia);
-            Assert.Equal("Eksport się nie zapisuje", zgloszenie["msg"]);
+            Assert.Equal("Eksport & zapis pliku #2 się nie udaje", zgloszenie["msg"]);
+            Assert.Equal("jan+zm@firma.pl", zgloszenie["em"]);
             Assert.Equal("Działanie", zgloszenie["kat"]);
             Assert.Equal("Błąd", zgloszenie["r"]);
             Assert.Equal("1234567890", zgloszenie["n"]);
