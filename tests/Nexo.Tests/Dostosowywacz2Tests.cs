@@ -30,11 +30,12 @@ namespace Nexo.Tests
             pakiety.Columns.Add("VersionMajor", typeof(int));
             pakiety.Columns.Add("VersionMinor", typeof(int));
             pakiety.Columns.Add("VersionBuild", typeof(int));
+            pakiety.Columns.Add("VersionRevision", typeof(int));
             pakiety.Columns.Add("Contents", typeof(byte[]));
-            pakiety.Rows.Add("Sfera", 52, 1, 7, Zip("dostosowanie_sfera/sfera.dll", "sfera"));
-            pakiety.Rows.Add("Sfera", 51, 0, 1, Zip("dostosowanie_sfera/sfera.dll", "stara sfera"));
-            pakiety.Rows.Add("Duzy", 52, 1, 7, Zip("dostosowanie_duzy.bin", duzyPlik));
-            pakiety.Rows.Add("Zly", 52, 1, 7, Zip("../dostosowanie_poza.txt", "poza"));
+            pakiety.Rows.Add("Sfera", 52, 1, 7, 0, Zip("dostosowanie_sfera/sfera.dll", "sfera"));
+            pakiety.Rows.Add("Sfera", 51, 0, 1, 0, Zip("dostosowanie_sfera/sfera.dll", "stara sfera"));
+            pakiety.Rows.Add("Duzy", 52, 1, 7, 0, Zip("dostosowanie_duzy.bin", duzyPlik));
+            pakiety.Rows.Add("Zly", 52, 1, 7, 0, Zip("../dostosowanie_poza.txt", "poza"));
             Podmiot("Nexo_Firma", "Sfera", "Duzy");
             Podmiot("Nexo_Zly", "Zly", "Sfera");
             Podmiot("Nexo_Pusty");
@@ -67,7 +68,7 @@ namespace Nexo.Tests
         }
 
         /// <summary>
-        /// A company whose manifest names the launcher packages, version 52.1.7, and whose own
+        /// A company whose manifest names the launcher packages, version 52.1.7.0, and whose own
         /// package holds one file named after it.
         /// </summary>
         private void Podmiot(string nazwa, params string[] nazwyPakietow)

@@ -118,7 +118,7 @@ namespace Nexo_Import_Towarow_XLS
                 using (var dataReader2 = comm.ExecuteReader())
                 {
                     // If there are several rows, the last one wins; if there are none, dep stays
-                    // null and PobierzPakiety fails on a null manifest.
+                    // null and PobierzPakiety reports that there are no packages.
                     while (dataReader2.Read())
                     {
                         XmlSerializer serializer = new XmlSerializer(typeof(DeploymentManifestXML));
@@ -154,9 +154,9 @@ namespace Nexo_Import_Towarow_XLS
         /// <param name="manifest">XML manifestu z bazy</param>
         private static void PobierzPakiety(DeploymentManifestXML manifest)
         {
-            // A manifest with no packages is an error, so the podmiot binaries below are not
-            // fetched either.
-            if (manifest.AdditionalPackages == null || manifest.AdditionalPackages?.AdditionalPackage == null || manifest.AdditionalPackages?.AdditionalPackage?.Count == 0)
+            // A missing manifest or one with no packages is an error, so the podmiot binaries
+            // below are not fetched either.
+            if (manifest?.AdditionalPackages == null || manifest.AdditionalPackages?.AdditionalPackage == null || manifest.AdditionalPackages?.AdditionalPackage?.Count == 0)
                 throw new Exception("DeploymentManifest nie zawiera żadnych danych o pakietach nexo");
 
             BledyPobierania = "";
@@ -208,11 +208,11 @@ namespace Nexo_Import_Towarow_XLS
                 if (sqlConn.State == ConnectionState.Closed)
                     sqlConn.Open();
 
-                // Revision is not filtered, so several rows can match; each is written to the same
-                // zip name and extracted in turn.
+                // The revision is filtered too, so only the revision the manifest names is
+                // extracted.
                 string sql = @"SELECT [Contents]
                                           FROM [InsERT_Launcher].[InsLauncher].[Packages]
-                                          WHERE Name=@Name AND VersionMajor=@VersionMajor AND VersionMinor=@VersionMinor AND VersionBuild=@VersionBuild";
+                                          WHERE Name=@Name AND VersionMajor=@VersionMajor AND VersionMinor=@VersionMinor AND VersionBuild=@VersionBuild AND VersionRevision=@VersionRevision";
 
                 using (var comm = new SqlCommand(sql, sqlConn))
                 {
@@ -222,6 +222,7 @@ namespace Nexo_Import_Towarow_XLS
                     comm.Parameters.AddWithValue("@VersionMajor", (object)pakietNexo.VersionMajor ?? DBNull.Value);
                     comm.Parameters.AddWithValue("@VersionMinor", (object)pakietNexo.VersionMinor ?? DBNull.Value);
                     comm.Parameters.AddWithValue("@VersionBuild", (object)pakietNexo.VersionBuild ?? DBNull.Value);
+                    comm.Parameters.AddWithValue("@VersionRevision", (object)pakietNexo.VersionRevision ?? DBNull.Value);
 
                     // SequentialAccess streams the blob instead of buffering the whole row, which
                     // requires reading column 0 in increasing offsets.

@@ -81,10 +81,10 @@ namespace Nexo_Import_Towarow_XLS
                 {
                     try
                     {
-                        // Dots are stripped so "1.2.3" compares as 123; a version that fails to
-                        // parse leaves the label in its default colour.
-                        int wersja = Int32.Parse(UstawieniaGlobalne.Wersja.Replace(".", ""));
-                        int wersjaWWeb = Int32.Parse(UstawieniaGlobalne.InfoOWersji[0].Replace(".", ""));
+                        // Compared segment by segment, so "1.10.0" is newer than "1.9.0"; a
+                        // version that fails to parse leaves the label in its default colour.
+                        Version wersja = Version.Parse(UstawieniaGlobalne.Wersja);
+                        Version wersjaWWeb = Version.Parse(UstawieniaGlobalne.InfoOWersji[0]);
 
                         // An equal version turns the label green. A newer published version turns
                         // it red and blocks bug reports in labelZglosBlad_MouseUp.

@@ -77,10 +77,10 @@ namespace Nexo_Import_Towarow_XLS
                 {
                     try
                     {
-                        // Dots are removed and the rest is parsed as an integer, e.g. "1.2.3"
-                        // becomes 123. Any parse failure leaves the label as it is.
-                        int m_wersja = int.Parse(UstawieniaGlobalne.Wersja.Replace(".", ""));
-                        int p_wersja = int.Parse(UstawieniaGlobalne.InfoOWersji[0].Replace(".", ""));
+                        // Compared segment by segment, so "1.10.0" is newer than "1.9.0". Any
+                        // parse failure leaves the label as it is.
+                        Version m_wersja = Version.Parse(UstawieniaGlobalne.Wersja);
+                        Version p_wersja = Version.Parse(UstawieniaGlobalne.InfoOWersji[0]);
 
                         labelWersja.ToolTip = new ToolTip();
                         if(p_wersja == m_wersja)
@@ -624,6 +624,7 @@ namespace Nexo_Import_Towarow_XLS
 
         private void BgDostosowywania_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {            
+            Dostosowywacz2.OnPostepPrac -= Dostosowywanie_OnPostepPrac;
             try
             {
                 // Set to true even when the adjustment reported errors. Later starts then skip the
