@@ -75,9 +75,9 @@ namespace Nexo_Import_Towarow_XLS
 
                 sqlConn.ConnectionString = serverConnBuilder.ConnectionString;
 
-                // ZaladujSKD deletes the old files only after the company's SDK folder and version
+                // ZaladujSDK deletes the old files only after the company's SDK folder and version
                 // pass their checks, so a failed check leaves the folder as it was.
-                ZaladujSKD();
+                ZaladujSDK();
             }
             catch(Exception ex)
             {
@@ -107,7 +107,7 @@ namespace Nexo_Import_Towarow_XLS
                 DirectoryInfo[] diArray = di.GetDirectories();
                 FileInfo[] fiArray = di.GetFiles();
 
-                int fiArayCount = fiArray.Count();
+                int fiArrayCount = fiArray.Count();
                 int fiIDX = 0;
 
                 // Subdirectories are listed but never deleted; only top-level files are removed.
@@ -122,7 +122,7 @@ namespace Nexo_Import_Towarow_XLS
                             if (fi.IsReadOnly)
                                 fi.IsReadOnly = false;
                             fi.Delete();
-                            OnPostepPrac(fiIDX, fiArayCount, "Usuwanie " + fi.Name);
+                            OnPostepPrac(fiIDX, fiArrayCount, "Usuwanie " + fi.Name);
                         }
                         catch (Exception ex)
                         {
@@ -144,7 +144,7 @@ namespace Nexo_Import_Towarow_XLS
 
         }
 
-        private static void ZaladujSKD()
+        private static void ZaladujSDK()
         {
             // A null result means no company name was given; an empty table gives null as well and
             // leads to the same message.

@@ -115,15 +115,15 @@ namespace Nexo_Import_Towarow_XLS
                     sqlConn.Open();
 
                 using (var comm = new SqlCommand(qs, sqlConn))
-                using (var dataReader2 = comm.ExecuteReader())
+                using (var dataReader = comm.ExecuteReader())
                 {
                     // If there are several rows, the last one wins; if there are none, dep stays
                     // null and PobierzPakiety reports that there are no packages.
-                    while (dataReader2.Read())
+                    while (dataReader.Read())
                     {
                         XmlSerializer serializer = new XmlSerializer(typeof(DeploymentManifestXML));
 
-                        string depStr = dataReader2["DeploymentManifest"]?.ToString();
+                        string depStr = dataReader["DeploymentManifest"]?.ToString();
                         if (string.IsNullOrWhiteSpace(depStr))
                             throw new Exception("DeploymentManifest tego podmiotu jest pusty");
 
@@ -164,13 +164,13 @@ namespace Nexo_Import_Towarow_XLS
             
             // VersionRevision is a string, so the sort is ordinal: "10" comes before "9". Files
             // written later overwrite earlier ones with the same path.
-            var pakietyNexo2 = manifest.AdditionalPackages.AdditionalPackage
+            var pakietyNexo = manifest.AdditionalPackages.AdditionalPackage
                  .OrderBy(x => x.VersionRevision)
                  .ThenBy(x => x.Name)
                  .ToList();
 
 
-            foreach (var pN in pakietyNexo2)
+            foreach (var pN in pakietyNexo)
             {
                 try
                 {
