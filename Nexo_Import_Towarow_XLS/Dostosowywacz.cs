@@ -90,7 +90,7 @@ namespace Nexo_Import_Towarow_XLS
         {
             try
             {
-                var pathAplikacjiExe = System.IO.Path.GetDirectoryName((System.Reflection.Assembly.GetExecutingAssembly().Location));
+                var pathAplikacjiExe = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
                 // Other running copies of this same program are killed so their loaded DLLs do not
                 // lock files that are about to be deleted or overwritten.
@@ -159,7 +159,7 @@ namespace Nexo_Import_Towarow_XLS
                     pathBinarek,
                     pathFolderDeploySDKwBazie,
                     "Binaries");
-                var pathAplikacjiExe = System.IO.Path.GetDirectoryName((System.Reflection.Assembly.GetExecutingAssembly().Location));
+                var pathAplikacjiExe = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 string targetDir = pathAplikacjiExe;
                 try
                 {

@@ -95,7 +95,7 @@ namespace Nexo_Import_Towarow_XLS
             {
                 // Any error, including an empty podmiot or manifest, ends the run here and is
                 // reported only through this field.
-                BladDostosowywania = (ex.Message);
+                BladDostosowywania = ex.Message;
             }
         }
 
@@ -178,7 +178,7 @@ namespace Nexo_Import_Towarow_XLS
                 }
                 catch(Exception ex)
                 {
-                    BledyPobierania += "\n" + (pN?.Name) + ": " + ex.Message;
+                    BledyPobierania += "\n" + pN?.Name + ": " + ex.Message;
                 }
             }
 
@@ -191,7 +191,7 @@ namespace Nexo_Import_Towarow_XLS
             }
             catch (Exception ex)
             {
-                BledyPobierania += "\n" + (NazwaPodmiotu) + ": " + ex.Message;
+                BledyPobierania += "\n" + NazwaPodmiotu + ": " + ex.Message;
             }
         }
 

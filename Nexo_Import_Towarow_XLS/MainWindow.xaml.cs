@@ -636,7 +636,7 @@ namespace Nexo_Import_Towarow_XLS
         /// </summary>
         private int LiczProcent(int i, int suma)
         {
-            return (int)((decimal.Divide((i + 1), suma)) * 100);
+            return (int)(decimal.Divide(i + 1, suma) * 100);
         }
 
         private void DataGridColumnHeader_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -662,7 +662,7 @@ namespace Nexo_Import_Towarow_XLS
                     }
                     else if (columnHeader.Content.ToString() == "Data wystawienia")
                     {
-                        if ((UstawieniaUI.DataAsc))
+                        if (UstawieniaUI.DataAsc)
                             dokumentyZM = dokumentyZM.OrderBy(x => x.DataWystawienia).ToList();
                         else
                             dokumentyZM = dokumentyZM.OrderByDescending(x => x.DataWystawienia).ToList();
@@ -673,7 +673,7 @@ namespace Nexo_Import_Towarow_XLS
                     }
                     else if (columnHeader.Content.ToString() == "Kontrahent")
                     {
-                        if ((UstawieniaUI.KontrahentAsc))
+                        if (UstawieniaUI.KontrahentAsc)
                             dokumentyZM = dokumentyZM.OrderBy(x => x.Kontrahent).ToList();
                         else
                             dokumentyZM = dokumentyZM.OrderByDescending(x => x.Kontrahent).ToList();
@@ -684,7 +684,7 @@ namespace Nexo_Import_Towarow_XLS
                     }
                     else if (columnHeader.Content.ToString() == "Wartość")
                     {
-                        if ((UstawieniaUI.WartoscAsc))
+                        if (UstawieniaUI.WartoscAsc)
                             dokumentyZM = dokumentyZM.OrderBy(x => x.Wartosc).ToList();
                         else
                             dokumentyZM = dokumentyZM.OrderByDescending(x => x.Wartosc).ToList();

@@ -168,7 +168,7 @@ namespace Nexo_Import_Towarow_XLS
                     }
                     else if (sk.Skladnik.Rodzaj.Id == rodzajeAsortymentuManager.DaneDomyslne.Komplet.Id)
                     {
-                        output.AddRange(WczytajSkladniki(sk.Skladnik, (ilosc * sk.Ilosc)));
+                        output.AddRange(WczytajSkladniki(sk.Skladnik, ilosc * sk.Ilosc));
                     }
                 }
                 return output;
@@ -218,7 +218,7 @@ namespace Nexo_Import_Towarow_XLS
         public static bool CzyNipPoprawny(string nip)
         {
             var mng = sfera.PodajObiektTypu<InsERT.Moria.Klienci.IPodmioty>();
-            nip = nip.Replace(" ", "").Replace("-", "").ToString();
+            nip = nip.Replace(" ", "").Replace("-", "");
             var moja = mng.ZnajdzMojaFirme();
             if (moja.Dane.NIP.Contains(nip) || moja.Dane.NIPUE.Contains(nip))
             {

@@ -28,7 +28,7 @@ namespace Nexo_Import_Towarow_XLS
 
                 // The object itself is excluded here because its errors were already written
                 // above.
-                foreach (IBusinessObject bo in ((IGetUnitOfWork)obiektBiznesowy).UnitOfWork.Participants.OfType<IBusinessObject>().Where<IBusinessObject>((Func<IBusinessObject, bool>)(bo => bo != obiektBiznesowy)))
+                foreach (IBusinessObject bo in ((IGetUnitOfWork)obiektBiznesowy).UnitOfWork.Participants.OfType<IBusinessObject>().Where(bo => bo != obiektBiznesowy))
                     bo.WypiszBledy();
             }
             catch (Exception ex)
@@ -58,7 +58,7 @@ namespace Nexo_Import_Towarow_XLS
                     bledy += "\nNa polach: ";
                     // Each field is prefixed with the entity type name so fields with the same
                     // name on different entities can be told apart.
-                    bledy += string.Join(", ", ((IEnumerable<string>)memberError).Select(b => encjaZBledami.GetType().Name + ": " + b));
+                    bledy += string.Join(", ", memberError.Select(b => encjaZBledami.GetType().Name + ": " + b));
                 }
             }
         }

@@ -211,7 +211,6 @@ namespace Nexo_Import_Towarow_XLS
                     statusLabel.Foreground = new SolidColorBrush(Colors.DarkGreen);
 
                     podmiotyComboBox.Items.Clear();
-                    var schema = sqlConn.GetSchema();
                     using (var table = sqlConn.GetSchema("Databases"))
                     {
                         foreach (DataRow row in table.Rows)
@@ -326,7 +325,7 @@ namespace Nexo_Import_Towarow_XLS
             string podmiot = "";
             if (e.AddedItems.Count > 0)
             {
-                podmiot = (e.AddedItems[0] as string);
+                podmiot = e.AddedItems[0] as string;
 
                 try
                 {
