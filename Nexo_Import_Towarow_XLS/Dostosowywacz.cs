@@ -40,7 +40,7 @@ namespace Nexo_Import_Towarow_XLS
         /// </summary>
         public static PostepPrac OnPostepPrac;
 
-        private static System.Collections.Generic.List<string> NieUsuwajLista, PomijajBledyLista;
+        private static List<string> NieUsuwajLista, PomijajBledyLista;
 
 
         /// <summary>

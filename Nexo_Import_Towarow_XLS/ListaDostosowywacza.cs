@@ -4,15 +4,15 @@ namespace Nexo_Import_Towarow_XLS
 {
     public static class ListaDostosowywacza
     {
-        private static System.Collections.Generic.List<string> ListaNazw = new System.Collections.Generic.List<string>();
-        private static System.Collections.Generic.List<string> ListaNazwPomijanych = new System.Collections.Generic.List<string>();
+        private static List<string> ListaNazw = new List<string>();
+        private static List<string> ListaNazwPomijanych = new List<string>();
         /// <summary>
         /// Files to keep when the program folder is cleared: this program's own binaries, its
         /// uninstaller and its libraries. Everything else in the folder is deleted.
         /// </summary>
-        public static System.Collections.Generic.List<string> PobierzListe(string nazwaProgramu)
+        public static List<string> PobierzListe(string nazwaProgramu)
         {
-            ListaNazw = new System.Collections.Generic.List<string>();
+            ListaNazw = new List<string>();
             ListaNazw.Add("ApiNexoDodatki.dll");
             ListaNazw.Add("ApiNexoDodatki.pdb");
             ListaNazw.Add("EPPlus.xml");
@@ -44,9 +44,9 @@ namespace Nexo_Import_Towarow_XLS
         /// <summary>
         /// Files whose delete or copy failures are ignored and not reported.
         /// </summary>
-        public static System.Collections.Generic.List<string> PobierzListePomijajBlad()
+        public static List<string> PobierzListePomijajBlad()
         {
-            ListaNazwPomijanych = new System.Collections.Generic.List<string>();
+            ListaNazwPomijanych = new List<string>();
             ListaNazwPomijanych.Add("d3dcompiler_47.dll");
             ListaNazwPomijanych.Add("d3dcompiler_43.dll");
 
