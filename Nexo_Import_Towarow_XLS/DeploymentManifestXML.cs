@@ -36,7 +36,7 @@ namespace Nexo_Import_Towarow_XLS
 
     /// <summary>
     /// Only AdditionalPackages is used by the updater. The product version attributes are
-    /// deserialized but not read in the code shown.
+    /// deserialized but not read.
     /// </summary>
     [XmlRoot(ElementName = "DeploymentManifest")]
     public class DeploymentManifestXML
