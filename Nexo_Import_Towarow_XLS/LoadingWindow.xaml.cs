@@ -32,7 +32,7 @@ namespace Nexo_Import_Towarow_XLS
             worker.ProgressChanged += worker_ProgressChanged;
             worker.WorkerSupportsCancellation = true;
         }
-        public StartWindow mainWindow;
+        public StartWindow startWindow;
         private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             ProgressBar.Value = e.ProgressPercentage;
